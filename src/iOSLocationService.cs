@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CoreLocation;
 using Foundation;
-using UIKit;
 
 namespace EnCore
 {
