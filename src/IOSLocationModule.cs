@@ -1,5 +1,3 @@
-using EnCore;
-
 namespace EnCore
 {
     /// <summary>
