@@ -346,7 +346,7 @@ namespace EnCore
 
                 // CoreLocation will not show the permission prompt without this Info.plist text,
                 // so creation fails early with a clear message.
-                if (string.IsNullOrWhiteSpace(usageDescription?.ToString()))
+                if (string.IsNullOrWhiteSpace(usageDescription))
                 {
                     throw new InvalidOperationException(
                         "EnCore.Location.iOS requires a non-empty NSLocationWhenInUseUsageDescription in Info.plist.");
